@@ -328,6 +328,15 @@ namespace Mock4
             {
                
 
+                call_count++;
+                // count defaults to 1, so a second request to the same instance ends the whole
+                // test run.
+                if (call_count > count)
+                {
+                    // 호출 횟수 초과!
+                    WrongCallCount();
+                }
+
                 var item_input = input;
 
                 if (inputlist.Count == 0)
@@ -337,20 +346,10 @@ namespace Mock4
                 else
                 {
                     // When a per-call input list is used, the call counter picks the entry, so the
-                    // first call reads inputlist[0]; a call beyond the list length throws out of
-                    // range here instead of reporting a wrong call count.
-                    item_input = inputlist[call_count];
+                    // first call reads inputlist[0]; a call past count was reported above.
+                    item_input = inputlist[call_count - 1];
                 }
 
-
-                call_count++;
-                // count defaults to 1, so a second request to the same instance ends the whole
-                // test run.
-                if (call_count > count)
-                {
-                    // 호출 횟수 초과!
-                    WrongCallCount();
-                }
 
                 // The query must carry exactly the expected keys, no more and no fewer; checking
                 // the count first lets the key loop below catch only misnamed keys.

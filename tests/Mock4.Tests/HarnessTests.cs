@@ -19,7 +19,7 @@ namespace Mock4.Tests
     {
         private static readonly HttpClient client = new HttpClient();
 
-        // Runs the built harness as a child process and returns what it printed.
+        // Runs a command (the built harness, or run.sh) as a child process and returns what it printed.
         private static string Run(string file, string arguments, string directory)
         {
             var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = directory, RedirectStandardOutput = true };

@@ -295,7 +295,17 @@ namespace Mock4
                     while (true)
                     {
                         HttpListenerContext c = listener.GetContext();
-                        HandleRequest(c);
+                        try
+                        {
+                            HandleRequest(c);
+                        }
+                        catch (Exception e)
+                        {
+                            // An error in handling a request fails the run; the catch below is only for Stop().
+                            Console.WriteLine("Exception : " + e.ToString());
+                            Console.WriteLine("테스트에 실패했습니다!");
+                            Environment.Exit(0);
+                        }
                     }
                 }
                 catch { }

@@ -319,10 +319,8 @@ namespace Mock4
             listener.Stop();
         }
 
-        private void HandleRequest(Object obj)
+        private void HandleRequest(HttpListenerContext context)
         {
-            HttpListenerContext context = (HttpListenerContext)obj;
-
             HttpListenerRequest request = context.Request;
 
             // Segments[1] is the first path segment, e.g. "/create/" gives "create"; a request to

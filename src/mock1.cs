@@ -186,14 +186,14 @@ namespace Mock4
             addmedia_instance1.Delay = 1500;
             addmedia_instance1.Start();
 
-            Microservice report_insctance1 = new Microservice("report", 9014);
+            Microservice report_instance1 = new Microservice("report", 9014);
             // report must receive fields gathered from both adddata and addmedia, so it can only
             // be called after both have answered.
-            report_insctance1.input.Add("result", "fail");
-            report_insctance1.input.Add("errorcode", "err00a8");
-            report_insctance1.input.Add("queuetotal", "1");
-            report_insctance1.output.Add("result", "reported");
-            report_insctance1.Start();
+            report_instance1.input.Add("result", "fail");
+            report_instance1.input.Add("errorcode", "err00a8");
+            report_instance1.input.Add("queuetotal", "1");
+            report_instance1.output.Add("result", "reported");
+            report_instance1.Start();
 
             //Workflow2 시나리오 테스트
             Console.WriteLine("workflow2를 테스트합니다.");
@@ -223,7 +223,7 @@ namespace Mock4
                 getdata_instance1.Stop();
                 adddata_instance1.Stop();
                 addmedia_instance1.Stop();
-                report_insctance1.Stop();
+                report_instance1.Stop();
 
 
             }

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net;
-using System.IO;
 using System.Web;
 using System.Threading;
 using System.Threading.Tasks;
@@ -327,7 +326,6 @@ namespace Mock4
             // the bare root has no such segment and throws here.
             string api = request.Url.Segments[1].TrimEnd('/').ToLower();
 
-            StreamReader body = new StreamReader(request.InputStream, request.ContentEncoding);
             NameValueCollection queryString = HttpUtility.ParseQueryString(request.Url.Query);
 
             Console.WriteLine($"[{request.Url}] ");
